@@ -42,6 +42,7 @@ public sealed class Def
         public Fix Regen, BlastDamage, BlastRadius;
         internal Role? BuiltAt;
         internal bool BuildsStructures;
+        internal bool FromBuilding;
 
         public bool Commander => Role == Role.Commander;
         /// <summary>

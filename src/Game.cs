@@ -228,18 +228,18 @@ namespace FluxWar.Sim {
             return best;
         }
 
-        public void Issue(List<Entity> units, Order order, bool queue) {
+        public void Issue(List<Entity> units, Order order, bool queue = false) {
             foreach (var u in units) Issue(u, order, queue);
         }
 
-        public void Issue(Entity u, Order order, bool queue) {
+        public void Issue(Entity u, Order order, bool queue = false) {
             if (!queue) { u.Orders.Clear(); u.Target = null; }
             u.Orders.Add(order);
             u.StuckT = Fix.Zero; u.LastDist = Fix.MaxValue; u.PathGoal = null;
         }
 
         // spread units on a grid so a group given one destination does not pile up
-        public void IssueFormation(List<Entity> units, OrderType type, Fix x, Fix z, bool queue) {
+        public void IssueFormation(List<Entity> units, OrderType type, Fix x, Fix z, bool queue = false) {
             var us = units.FindAll(u => u.IsUnit);
             int n = us.Count;
             if (n == 0) return;

@@ -179,6 +179,13 @@ public sealed class NavGrid
 
     private bool Blocked(int k, int layer) => clearance[layer][k] == 1 || structures[k] > 0;
 
+    // Open on the layer's mask (0 ground, 1 hover) and free of structures.
+    public bool Walkable(Fix x, Fix z, bool hover = false)
+    {
+        var k = Ci(z) * Res + Ci(x);
+        return cliff[hover ? 1 : 0][k] == 0 && structures[k] == 0;
+    }
+
     // ---- Search ---------------------------------------------------------
 
     private int NearestOpen(int i, int j, int layer)

@@ -204,7 +204,7 @@ public static class Codec
         s.Map = new MapSpec
         {
             Layout = (MapLayout)Math.Min(r.ReadByte(), MapSpec.Layouts.Length - 1),
-            Richness = (Richness)Math.Min(r.ReadByte(), 2),
+            Richness = (Richness)Math.Min((int)r.ReadByte(), 2),
         };
         you = r.ReadInt32();
         return s;

@@ -5,10 +5,6 @@ namespace FluxWar.Sim
 {
     // --- Events ------------------------------------------------------------
 
-    public enum EventType { Fire, Explosion, BuildingComplete, Destroyed, Message,
-                            UnitDied, Spawn, OreGain, ChargeGain, Capture,
-                            Beam, Sweep, Bombload, Launch, Hit }
-
     /// <summary>One-shot things that happened during a tick, for the views to consume.</summary>
     public sealed class GameEvent
     {
@@ -25,13 +21,6 @@ namespace FluxWar.Sim
     }
 
     // --- Commands ----------------------------------------------------------
-
-    public enum CommandType
-    {
-        Move, AttackMove, Attack, Stop, HoldFire, Guard, Repair, Capture,
-        Build, Produce, CancelProduction, SetRally,
-        SetRepeat, Reclaim, SetReload,
-    }
 
     /// <summary>One player's instruction for one tick.</summary>
     public sealed class Command
