@@ -12,8 +12,9 @@ public class OrderTests
     {
         var g = Duel();
         var tank = g.Spawn("warden", 0, 50, 50);
-        g.Step(new[] { new Command { Type = CommandType.Move, Team = 0, Units = new[] { tank.Id }, X = 70, Z = 62 } });
-        Assert.True(RunUntil(g, () => tank.Orders.Count == 0, 600));
+        var go = Cmd(CommandType.Move, 0, tank);
+        go.X = 70; go.Z = 62;
+        Assert.True(RunUntil(g, () => tank.Orders.Count == 0, 600, first: new[] { go }));
         Assert.True(tank.DistTo(70, 62) < 1);
 
         var group = new List<Entity>();
