@@ -83,7 +83,7 @@ public class OrderTests
         Entity site = null;
         Assert.True(RunUntil(g, () => (site = g.Entities.Find(e => e.Def.Id == "generator")) != null, 300, events, new[] { build }));
         Assert.False(site.Complete);
-        RunUntil(g, () => site.Built > F(0.5), 600);
+        RunUntil(g, () => site.Built > Fix.F(0.5), 600);
         Assert.InRange(g.Stats[0].OreSpent.ToFloat(), 60, 80);    // half of its 140 ore
         Assert.True(RunUntil(g, () => site.Complete, 600, events));
         Assert.Equal(1, g.Stats[0].StructuresBuilt);
@@ -91,7 +91,7 @@ public class OrderTests
         Assert.Contains(events, e => e.Type == EventType.Built && e.Entity == site);
 
         // an existing site is finished by its id
-        var shell = g.Spawn("capacitor", 0, -96, 80, F(0.1));
+        var shell = g.Spawn("capacitor", 0, -96, 80, Fix.F(0.1));
         var help = Cmd(CommandType.Build, 0, com);
         help.Target = shell.Id;
         Assert.True(RunUntil(g, () => shell.Complete, 900, first: new[] { help }));

@@ -16,9 +16,9 @@ public class RuleTests
         var g = Duel();
         g.Spawn("extractor", 0, 40, 40);
         g.Spawn("capacitor", 0, 50, 40);
-        g.Spawn("capacitor", 0, 60, 40, F(0.5));    // a site adds nothing
+        g.Spawn("capacitor", 0, 60, 40, Fix.F(0.5));    // a site adds nothing
         g.Step();
-        Assert.Equal(F(1.5) + F(2.5), g.Eco[0].OreIn);
+        Assert.Equal(Fix.F(1.5) + Fix.F(2.5), g.Eco[0].OreIn);
         Assert.Equal((Fix)2000, g.Eco[0].OreMax);
 
         g.Eco[0].Ore = 50;
@@ -111,7 +111,7 @@ public class RuleTests
 
         // a wreck is left only where 60% of the ore put in reaches 10
         var wrecks = g.Wrecks.Count;
-        g.Damage(g.Spawn("generator", 1, 70, 40, F(0.1)), 10000);
+        g.Damage(g.Spawn("generator", 1, 70, 40, Fix.F(0.1)), 10000);
         Assert.Equal(wrecks, g.Wrecks.Count);
         g.Damage(g.Spawn("skitter", 1, 70, 40), 10000);
         Assert.Equal(wrecks + 1, g.Wrecks.Count);

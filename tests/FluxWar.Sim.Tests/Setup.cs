@@ -2,13 +2,11 @@ using FluxWar.Sim;
 
 namespace FluxWar.Sim.Tests;
 
-// Shared set-up: games, fixed-point shorthands and stepping until something holds.
+// Shared set-up: games, commands and stepping until something holds.
 static class Setup
 {
     public static Game Duel(MapLayout layout = MapLayout.Steppe, ulong seed = 7) =>
         new Game(new[] { "meridian", "lattice" }, seed, new MapSpec { Layout = layout });
-
-    public static Fix F(double d) => Fix.F(d);
 
     public static Command Cmd(CommandType type, int team, params Entity[] units) =>
         new Command { Type = type, Team = team, Units = Array.ConvertAll(units, u => u.Id) };

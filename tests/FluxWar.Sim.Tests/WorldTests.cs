@@ -130,13 +130,13 @@ public class WorldTests
         for (var i = -40; i <= 40; i++)
         {
             var a = i * 0.17;
-            Assert.InRange(Fix.Sin(F(a)).ToFloat() - Math.Sin(a), -0.002, 0.002);
-            Assert.InRange(Fix.Cos(F(a)).ToFloat() - Math.Cos(a), -0.002, 0.002);
+            Assert.InRange(Fix.Sin(Fix.F(a)).ToFloat() - Math.Sin(a), -0.002, 0.002);
+            Assert.InRange(Fix.Cos(Fix.F(a)).ToFloat() - Math.Cos(a), -0.002, 0.002);
             var y = i * 1.3 - 7;
             var x = 13 - i * 0.9;
-            Assert.InRange(Fix.Atan2(F(y), F(x)).ToFloat() - Math.Atan2(y, x), -0.002, 0.002);
+            Assert.InRange(Fix.Atan2(Fix.F(y), Fix.F(x)).ToFloat() - Math.Atan2(y, x), -0.002, 0.002);
             var s = Math.Abs(i) * 37.5;
-            Assert.InRange(Fix.Sqrt(F(s)).ToFloat() - Math.Sqrt(s), -0.002, 0.002);
+            Assert.InRange(Fix.Sqrt(Fix.F(s)).ToFloat() - Math.Sqrt(s), -0.002, 0.002);
         }
     }
 }
