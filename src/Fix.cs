@@ -23,7 +23,7 @@ namespace FluxWar.Sim
         public static Fix FromRaw(long raw) { return new Fix(raw); }
         public static Fix Ratio(long num, long den) { return new Fix((num << Shift) / den); }
         public static Fix F(double d) { return new Fix((long)Math.Round(d * OneRaw)); }
-        public static Fix I(int v) { return new Fix((long)v << Shift); }
+        public static Fix I(int v) { return v; }
 
         public static implicit operator Fix(int v) { return new Fix((long)v << Shift); }
 
