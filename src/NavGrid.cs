@@ -90,34 +90,6 @@ public sealed class NavGrid
 
     private void Finish(byte[] Cliff, byte[] clear)
     {
-        var reach = new byte[Res * Res];
-        var stack = new Stack<int>();
-        var start = Ci(origin.Z) * Res + Ci(origin.X);
-        // The start cell counts as reached even if it is itself blocked.
-        reach[start] = 1;
-        stack.Push(start);
-        int[] stepI = [1, -1, 0, 0], stepJ = [0, 0, 1, -1];
-        while (stack.Count > 0)
-        {
-            var k = stack.Pop();
-            var i = k % Res;
-            var j = k / Res;
-            for (var d = 0; d < 4; d++)
-            {
-                var ni = i + stepI[d];
-                var nj = j + stepJ[d];
-                if (ni < 0 || nj < 0 || ni >= Res || nj >= Res) continue;
-                var nk = nj * Res + ni;
-                if (reach[nk] != 0 || Cliff[nk] == 1) continue;
-                reach[nk] = 1;
-                stack.Push(nk);
-            }
-        }
-        // Blocking unreached cells keeps them from ever being chosen as a path end; NearestOpen
-        // moves the target to a reachable cell instead.
-        for (var k = 0; k < reach.Length; k++)
-            if (reach[k] == 0) Cliff[k] = 1;
-
         // Clearance: blocked if anything within the footprint is. Computed
         // once at build time so the search reads a byte per cell instead of
         // looping over the footprint per candidate cell.
@@ -135,6 +107,43 @@ public sealed class NavGrid
                     }
                 clear[j * Res + i] = blocked;
             }
+
+        var reach = new byte[Res * Res];
+        var stack = new Stack<int>();
+        var start = Ci(origin.Z) * Res + Ci(origin.X);
+        // The start cell counts as reached even if it is itself blocked.
+        reach[start] = 2;
+        stack.Push(start);
+        // The flood goes where the search goes, on to a side neighbour whose footprint is clear
+        // (2), and marks the open cells of each footprint it stands on (1); a neck narrower than a
+        // footprint stops it.
+        int[] stepI = [1, -1, 0, 0, 1, 1, -1, -1], stepJ = [0, 0, 1, -1, 1, -1, 1, -1];
+        while (stack.Count > 0)
+        {
+            var k = stack.Pop();
+            var i = k % Res;
+            var j = k / Res;
+            for (var d = 0; d < 8; d++)
+            {
+                var ni = i + stepI[d];
+                var nj = j + stepJ[d];
+                if (ni < 0 || nj < 0 || ni >= Res || nj >= Res) continue;
+                var nk = nj * Res + ni;
+                if (reach[nk] == 2 || Cliff[nk] == 1) continue;
+                reach[nk] = 1;
+                if (d >= 4 || clear[nk] == 1) continue;
+                reach[nk] = 2;
+                stack.Push(nk);
+            }
+        }
+        // Blocking unreached cells, and for the search every footprint the flood did not stand on,
+        // keeps them from ever being chosen as a path end; NearestOpen moves the target to a
+        // reachable cell instead.
+        for (var k = 0; k < reach.Length; k++)
+        {
+            if (reach[k] == 0) Cliff[k] = 1;
+            if (reach[k] != 2) clear[k] = 1;
+        }
     }
 
     // The ground-layer passability mask.

@@ -109,6 +109,17 @@ public class WorldTests
         var path = nav.FindPath(x0, 0, 0, 0, out reached);
         Assert.False(reached);
         Assert.True(nav.Walkable(path[^1].X, path[^1].Z));
+
+        // flat ground split by a ridge at x = 32 but for a neck two cells wide, too narrow for a
+        // footprint: the far side cannot be reached either
+        var t = new Terrain(7);
+        const int row = Terrain.Res + 1;
+        for (var k = 0; k < t.Heights.Length; k++)
+            t.Heights[k] = k % row == 80 && (k / row < 60 || k / row > 64) ? Fix.I(30) : Fix.Zero;
+        nav = new NavGrid(t, Game.Bound);
+        path = nav.FindPath(0, 0, 60, 0, out reached);
+        Assert.False(reached);
+        Assert.True(nav.Walkable(path[^1].X, path[^1].Z));
     }
 
     static void AssertPathClear(NavGrid nav, Fix x, Fix z, Fix tx, Fix tz, out bool reached)
