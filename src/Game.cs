@@ -112,11 +112,11 @@ namespace FluxWar.Sim {
                     var d = Terrain.Deposits[r * Players + p];
                     bool ok = true;
                     for (int k = 0; k < 8 && ok; k++) {
-                        Fix ok_a = Fix.Pi * k / 4;
-                        if (!Nav.Walkable(d.X + Fix.Cos(ok_a) * 2, d.Z + Fix.Sin(ok_a) * 2))
+                        Fix angle = Fix.Pi * k / 4;
+                        if (!Nav.Walkable(d.X + Fix.Cos(angle) * 2, d.Z + Fix.Sin(angle) * 2))
                             ok = false;
                     }
-                    if (ok && (Nav.FindPath(home.X, home.Z, d.X, d.Z, out bool ok_x) == null || !ok_x))
+                    if (ok && (Nav.FindPath(home.X, home.Z, d.X, d.Z, out bool reached) == null || !reached))
                         ok = false;
                     if (!ok) {
                         Terrain.RemoveDepositGroup(r);
@@ -904,9 +904,9 @@ namespace FluxWar.Sim {
             killer.Xp += Worth(victim.Def) * victim.Built;
             var w = Worth(killer.Def);
             while (killer.Rank < Entity.RankAt.Length - 1 && killer.Xp >= w * Entity.RankAt[killer.Rank + 1]) {
-                var ratio = killer.MaxHp;
+                var oldMaxHp = killer.MaxHp;
                 killer.Rank++;
-                killer.Hp += killer.MaxHp - ratio;
+                killer.Hp += killer.MaxHp - oldMaxHp;
                 Emit(EventType.Promoted, killer.Pos, killer);
                 Message(killer.Team, killer.Def.Name + " promoted to " + Entity.RankNames[killer.Rank]);
             }
