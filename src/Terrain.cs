@@ -125,7 +125,7 @@ namespace FluxWar.Sim
             // layout with no lakes keeps water at -1000.
             if (L.Lakes.GetLength(0) > 0) Water = Fix.F(-2.5);
 
-            var mix = new List<(FVec2 axis, Fix rise, Fix flatAt)>();
+            var ramps = new List<(FVec2 start, Fix dirX, Fix dirZ)>();
             Fix maxDist = Players == 2 ? (Fix)5 : (Fix)7;
             // With more players the ramps reach out from 30 plus 36 times how far the bases sit
             // from the centre compared with the duel radius. With bases at the full duel distance
@@ -140,7 +140,7 @@ namespace FluxWar.Sim
                     foreach (Fix swing in new[] { -RampTurn, RampTurn })
                     {
                         Fix a = toward + swing;
-                        mix.Add((bb, Fix.Sin(a), Fix.Cos(a)));
+                        ramps.Add((bb, Fix.Sin(a), Fix.Cos(a)));
                     }
                 }
             for (int j = 0; j <= Res; j++)
@@ -185,9 +185,9 @@ namespace FluxWar.Sim
                     {
                         Fix back = Fix.Zero;
                         foreach (var bb in Bases) back = Fix.Max(back, Smooth((Fix)36, (Fix)30, Fix.Hypot(x - bb.X, z - bb.Z)));
-                        foreach (var (a, b, c) in mix)
+                        foreach (var (start, dirX, dirZ) in ramps)
                         {
-                            Fix along = (x - a.X) * b + (z - a.Z) * c, across = Fix.Abs((x - a.X) * c - (z - a.Z) * b);
+                            Fix along = (x - start.X) * dirX + (z - start.Z) * dirZ, across = Fix.Abs((x - start.X) * dirZ - (z - start.Z) * dirX);
                             // A ramp lies along its direction from the base, points with along at
                             // zero or less are skipped, and it narrows from maxDist+4 to maxDist
                             // across. It lifts ground by the same plateau factor, so it links the
@@ -255,11 +255,11 @@ namespace FluxWar.Sim
             var field = new List<FVec2>();
             for (int k = 0; k < raw.Count; k++)
             {
-                FVec2 raw1 = raw[k];
-                bool ok = Fix.Max(Fix.Abs(raw1.X), Fix.Abs(raw1.Z)) < (Fix)106;
+                FVec2 spot = raw[k];
+                bool ok = Fix.Max(Fix.Abs(spot.X), Fix.Abs(spot.Z)) < (Fix)106;
                 for (int i = 0; i < n && ok; i++)
                 {
-                    var p = Turn(raw1, i);
+                    var p = Turn(spot, i);
                     // Only deposits beyond the base rows have to stay 30 units clear of every
                     // base.
                     if (k >= BaseDeposits.GetLength(0)) foreach (var b in bases) if (b.DistTo(p) < 30) ok = false;
@@ -269,9 +269,9 @@ namespace FluxWar.Sim
                     }
                     // A deposit too near its own turned copy, for example one close to the centre,
                     // would pile up on itself.
-                    if (i > 0 && raw1.DistTo(p) < 10) ok = false;
+                    if (i > 0 && spot.DistTo(p) < 10) ok = false;
                 }
-                if (ok) field.Add(raw1);
+                if (ok) field.Add(spot);
             }
             // Copies go in groups of n, one for each base, in base order; PruneDeposits and
             // RemoveDepositGroup count on this layout.
@@ -283,7 +283,7 @@ namespace FluxWar.Sim
                 Fix r = (Fix)L.Lakes[i, 2] * Fix.Min(scale, squeeze * Fix.F(1.3));
                 bool fits = true;
                 foreach (var b in bases) if (b.DistTo(center) < r + 30) fits = false;
-                if (fits) for (int i2 = 0; i2 < n; i2++) Lakes.Add((Turn(center, i2), r));
+                if (fits) for (int j = 0; j < n; j++) Lakes.Add((Turn(center, j), r));
             }
             // Plateau layouts keep none of their rocks once there are more than two players.
             for (int i = 0; i < (L.Plateaus ? 0 : L.Rocks.GetLength(0)); i++)
