@@ -38,11 +38,11 @@ public sealed class NavGrid
     /// <summary>
     /// Example: cell 0 is centred at -127 and cell 127 at 127.
     /// </summary>
-    private static Fix Cx(int i) => Fix.F(-128 + i * 2) + Fix.One;  // cell centre
+    private static Fix Cx(int i) => Fix.F(-Res + i * Cell) + Fix.One;  // cell centre
     private static int Ci(Fix x)
     {
         // Example: x = 0 gives cell 64. Any point off the grid clamps to an edge cell.
-        var i = (x + (Fix)Res).FloorToInt() / 2;
+        var i = (x + Res).FloorToInt() / Cell;
         return i < 0 ? 0 : i >= Res ? Res - 1 : i;
     }
     // How far above the waterline a ground unit's footprint must stay.
@@ -88,7 +88,7 @@ public sealed class NavGrid
             Finish(cliff[layer], clearance[layer]);
     }
 
-    private void Finish(byte[] Cliff, byte[] clear)
+    private void Finish(byte[] layerCliff, byte[] clear)
     {
         // Clearance: blocked if anything within the footprint is. Computed
         // once at build time so the search reads a byte per cell instead of
@@ -103,7 +103,7 @@ public sealed class NavGrid
                     for (var di = -1; di <= 1 && blocked == 0; di++)
                     {
                         var ii = i + di; var jj = j + dj;
-                        if (ii < 0 || jj < 0 || ii >= Res || jj >= Res || Cliff[jj * Res + ii] == 1) blocked = 1;
+                        if (ii < 0 || jj < 0 || ii >= Res || jj >= Res || layerCliff[jj * Res + ii] == 1) blocked = 1;
                     }
                 clear[j * Res + i] = blocked;
             }
@@ -129,7 +129,7 @@ public sealed class NavGrid
                 var nj = j + stepJ[d];
                 if (ni < 0 || nj < 0 || ni >= Res || nj >= Res) continue;
                 var nk = nj * Res + ni;
-                if (reach[nk] == 2 || Cliff[nk] == 1) continue;
+                if (reach[nk] == 2 || layerCliff[nk] == 1) continue;
                 reach[nk] = 1;
                 if (d >= 4 || clear[nk] == 1) continue;
                 reach[nk] = 2;
@@ -141,7 +141,7 @@ public sealed class NavGrid
         // reachable cell instead.
         for (var k = 0; k < reach.Length; k++)
         {
-            if (reach[k] == 0) Cliff[k] = 1;
+            if (reach[k] == 0) layerCliff[k] = 1;
             if (reach[k] != 2) clear[k] = 1;
         }
     }
