@@ -66,16 +66,16 @@ namespace FluxWar.Sim
         /// <summary>Stamps a disc into this tick's map and, when given, the sticky map.</summary>
         static void Stamp(byte[] visible, byte[] explored, Fix x, Fix z, Fix r)
         {
-            Fix cr = r/2, rr = cr * cr, fx = (x + Res)/2, fz = (z + Res)/2;
+            Fix cr = r/Cell, rr = cr * cr, fx = (x + Res)/Cell, fz = (z + Res)/Cell;
             int reach = cr.FloorToInt() + 1;
             int x0 = Math.Max(0, fx.FloorToInt() - reach), x1 = Math.Min(Res - 1, fx.FloorToInt() + reach);
             int z0 = Math.Max(0, fz.FloorToInt() - reach), z1 = Math.Min(Res - 1, fz.FloorToInt() + reach);
             for (int i = z0; i <= z1; i++)
             {
-                Fix dz = (Fix)i + Fix.Half - fz, dz2 = dz * dz;
+                Fix dz = i + Fix.Half - fz, dz2 = dz * dz;
                 for (int j = x0; j <= x1; j++)
                 {
-                    Fix dx = (Fix)j + Fix.Half - fx;
+                    Fix dx = j + Fix.Half - fx;
                     if (dx * dx + dz2 > rr) continue;
                     int ci = i * Res + j;
                     visible[ci] = 1;
