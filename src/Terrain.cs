@@ -10,7 +10,7 @@ namespace FluxWar.Sim
     /// </summary>
     public sealed class Terrain
     {
-        private static readonly FVec2[] DuelBases = { new FVec2((Fix)(-88), (Fix)88), new FVec2((Fix)88, (Fix)(-88)) };
+        private static readonly FVec2[] DuelBases = { new FVec2(-88, 88), new FVec2(88, -88) };
         private static readonly int[,] BaseDeposits = { { -106, 80 }, { -80, 106 }, { -66, 96 }, { -96, 66 }, { -40, 104 }, { -104, 40 } };
 
         public const int Map = 256;        // world units across, origin at the centre
@@ -19,9 +19,9 @@ namespace FluxWar.Sim
         public const int Step = Map / Res; // 2 units per cell
         public const int MaxPlayers = 6;
 
-        static readonly Fix PlateauHeight = (Fix)12;
+        static readonly Fix PlateauHeight = 12;
         static readonly Fix RampTurn = Fix.F(0.62);
-        static readonly Fix LakeFloor = (Fix)(-9);
+        static readonly Fix LakeFloor = -9;
         static readonly Fix FirstAngle = Fix.Pi * 3 / 4;
         static readonly Fix DuelRadius = Fix.F(124.45); // the duel bases' distance from the centre
 
@@ -111,11 +111,11 @@ namespace FluxWar.Sim
                 Bases = DuelBases;
                 // Every deposit is added with its mirror through the centre, so the two players'
                 // ore forms pairs and the two bases stay equal.
-                for (int i = 0; i < nDeposits; i++) { Deposits.Add(new FVec2((Fix)L.Deposits[i, 0], (Fix)L.Deposits[i, 1])); Deposits.Add(new FVec2((Fix)(-L.Deposits[i, 0]), (Fix)(-L.Deposits[i, 1]))); }
+                for (int i = 0; i < nDeposits; i++) { Deposits.Add(new FVec2(L.Deposits[i, 0], L.Deposits[i, 1])); Deposits.Add(new FVec2(-L.Deposits[i, 0], -L.Deposits[i, 1])); }
                 for (int i = 0; i < L.Lakes.GetLength(0); i++)
-                { Lakes.Add((new FVec2((Fix)L.Lakes[i, 0], (Fix)L.Lakes[i, 1]), (Fix)L.Lakes[i, 2])); Lakes.Add((new FVec2((Fix)(-L.Lakes[i, 0]), (Fix)(-L.Lakes[i, 1])), (Fix)L.Lakes[i, 2])); }
+                { Lakes.Add((new FVec2(L.Lakes[i, 0], L.Lakes[i, 1]), L.Lakes[i, 2])); Lakes.Add((new FVec2(-L.Lakes[i, 0], -L.Lakes[i, 1]), L.Lakes[i, 2])); }
                 for (int i = 0; i < L.Rocks.GetLength(0); i++)
-                { FVec2 a = new FVec2((Fix)L.Rocks[i, 0], (Fix)L.Rocks[i, 1]), b = new FVec2((Fix)L.Rocks[i, 2], (Fix)L.Rocks[i, 3]); rocks.Add((a, b, (Fix)L.Rocks[i, 4])); rocks.Add((new FVec2(-a.X, -a.Z), new FVec2(-b.X, -b.Z), (Fix)L.Rocks[i, 4])); }
+                { FVec2 a = new FVec2(L.Rocks[i, 0], L.Rocks[i, 1]), b = new FVec2(L.Rocks[i, 2], L.Rocks[i, 3]); rocks.Add((a, b, L.Rocks[i, 4])); rocks.Add((new FVec2(-a.X, -a.Z), new FVec2(-b.X, -b.Z), L.Rocks[i, 4])); }
             }
             else
             {
@@ -126,11 +126,11 @@ namespace FluxWar.Sim
             if (L.Lakes.GetLength(0) > 0) Water = Fix.F(-2.5);
 
             var ramps = new List<(FVec2 start, Fix dirX, Fix dirZ)>();
-            Fix maxDist = Players == 2 ? (Fix)5 : (Fix)7;
+            Fix maxDist = Players == 2 ? 5 : 7;
             // With more players the ramps reach out from 30 plus 36 times how far the bases sit
             // from the centre compared with the duel radius. With bases at the full duel distance
             // this gives 66, the same as the two-player value.
-            Fix plateauJoinOut = Players == 2 ? (Fix)66 : (Fix)30 + (Fix)36 * Fix.Hypot(Bases[0].X, Bases[0].Z) / DuelRadius;
+            Fix plateauJoinOut = Players == 2 ? 66 : 30 + 36 * Fix.Hypot(Bases[0].X, Bases[0].Z) / DuelRadius;
             if (L.Plateaus)
                 foreach (var bb in Bases)
                 {
@@ -147,7 +147,7 @@ namespace FluxWar.Sim
             {
                 for (int i = 0; i <= Res; i++)
                 {
-                    Fix x = (Fix)(-Half + i * Step), z = (Fix)(-Half + j * Step);
+                    Fix x = -Half + i * Step, z = -Half + j * Step;
                     Fix h = Players == 2
                         ? (Raw(x, z, seed) + Raw(-x, -z, seed)) / 2 * L.Roughness
                         : SymmetricRaw(x, z, seed) * L.Roughness;
@@ -170,12 +170,12 @@ namespace FluxWar.Sim
                     }
                     // Ground within 24 units of a base is flattened to height 2, blending back
                     // into the terrain by 42 units, so every base stands on even ground.
-                    foreach (var bb in Bases) h = Fix.Lerp((Fix)2, h, Smooth((Fix)24, (Fix)42, Fix.Hypot(x - bb.X, z - bb.Z)));
+                    foreach (var bb in Bases) h = Fix.Lerp(2, h, Smooth(24, 42, Fix.Hypot(x - bb.X, z - bb.Z)));
                     // Ground within 3 units of a deposit is lowered to 70% of its height, blending
                     // back by 8 units.
-                    foreach (var mm in Deposits) { Fix t = Smooth((Fix)3, (Fix)8, Fix.Hypot(x - mm.X, z - mm.Z)); h = Fix.Lerp(h * Fix.F(0.7), h, t); }
+                    foreach (var mm in Deposits) { Fix t = Smooth(3, 8, Fix.Hypot(x - mm.X, z - mm.Z)); h = Fix.Lerp(h * Fix.F(0.7), h, t); }
                     // Rock is a step, not a cone, with an edge three units wide.
-                    Fix rock = L.CenterRock > 0 ? Smooth((Fix)(L.CenterRock + 3), (Fix)L.CenterRock, Fix.Hypot(x, z)) : Fix.Zero;
+                    Fix rock = L.CenterRock > 0 ? Smooth(L.CenterRock + 3, L.CenterRock, Fix.Hypot(x, z)) : Fix.Zero;
                     foreach (var (a, b, width) in rocks)
                         rock = Fix.Max(rock, Smooth(width + 3, width, SegDist(x, z, a.X, a.Z, b.X, b.Z)));
                     h += rock * L.RockHeight;
@@ -184,7 +184,7 @@ namespace FluxWar.Sim
                     if (L.Plateaus)
                     {
                         Fix back = Fix.Zero;
-                        foreach (var bb in Bases) back = Fix.Max(back, Smooth((Fix)36, (Fix)30, Fix.Hypot(x - bb.X, z - bb.Z)));
+                        foreach (var bb in Bases) back = Fix.Max(back, Smooth(36, 30, Fix.Hypot(x - bb.X, z - bb.Z)));
                         foreach (var (start, dirX, dirZ) in ramps)
                         {
                             Fix along = (x - start.X) * dirX + (z - start.Z) * dirZ, across = Fix.Abs((x - start.X) * dirZ - (z - start.Z) * dirX);
@@ -192,12 +192,12 @@ namespace FluxWar.Sim
                             // zero or less are skipped, and it narrows from maxDist+4 to maxDist
                             // across. It lifts ground by the same plateau factor, so it links the
                             // plateau to the ground over the stretch from 30 to plateauJoinOut.
-                            if (along > Fix.Zero) back = Fix.Max(back, Smooth(maxDist + 4, maxDist, across) * Smooth(plateauJoinOut, (Fix)30, along));
+                            if (along > Fix.Zero) back = Fix.Max(back, Smooth(maxDist + 4, maxDist, across) * Smooth(plateauJoinOut, 30, along));
                         }
                         h += back * PlateauHeight;
                     }
                     // The world ends in a cliff wall at the map edge.
-                    h += Smooth((Fix)108, (Fix)128, Fix.Max(Fix.Abs(x), Fix.Abs(z))) * 22;
+                    h += Smooth(108, Half, Fix.Max(Fix.Abs(x), Fix.Abs(z))) * 22;
                     Heights[j * (Res + 1) + i] = h;
                 }
             }
@@ -222,7 +222,7 @@ namespace FluxWar.Sim
             // reach stays at the full duel radius.
             for (int i = 0; i < n; i++) { Fix a = AngleOf(i); worst = Fix.Max(worst, Fix.Max(Fix.Abs(Fix.Cos(a)), Fix.Abs(Fix.Sin(a)))); }
             // The bases are pulled in until none lies more than 92 units out along either axis.
-            Fix reach = Fix.Min(DuelRadius, (Fix)92 / worst);
+            Fix reach = Fix.Min(DuelRadius, 92 / worst);
             Fix scale = reach / DuelRadius;
             // For n players each share is 2/n of the duel half-field; with 4 players angles from
             // the first base are halved.
@@ -243,7 +243,7 @@ namespace FluxWar.Sim
             var raw = new List<FVec2>();
             for (int i = 0; i < nDeposits; i++)
             {
-                Fix x = (Fix)L.Deposits[i, 0], z = (Fix)L.Deposits[i, 1];
+                Fix x = L.Deposits[i, 0], z = L.Deposits[i, 1];
                 // A base's own deposits keep their offsets from it, slightly tightened.
                 bool mine = i < BaseDeposits.GetLength(0);
                 // Base deposits are moved with base 0 and kept at 90% of their offset from it,
@@ -256,7 +256,7 @@ namespace FluxWar.Sim
             for (int k = 0; k < raw.Count; k++)
             {
                 FVec2 spot = raw[k];
-                bool ok = Fix.Max(Fix.Abs(spot.X), Fix.Abs(spot.Z)) < (Fix)106;
+                bool ok = Fix.Max(Fix.Abs(spot.X), Fix.Abs(spot.Z)) < 106;
                 for (int i = 0; i < n && ok; i++)
                 {
                     var p = Turn(spot, i);
@@ -279,8 +279,8 @@ namespace FluxWar.Sim
 
             for (int i = 0; i < L.Lakes.GetLength(0); i++)
             {
-                var center = Field((Fix)L.Lakes[i, 0], (Fix)L.Lakes[i, 1]);
-                Fix r = (Fix)L.Lakes[i, 2] * Fix.Min(scale, squeeze * Fix.F(1.3));
+                var center = Field(L.Lakes[i, 0], L.Lakes[i, 1]);
+                Fix r = L.Lakes[i, 2] * Fix.Min(scale, squeeze * Fix.F(1.3));
                 bool fits = true;
                 foreach (var b in bases) if (b.DistTo(center) < r + 30) fits = false;
                 if (fits) for (int j = 0; j < n; j++) Lakes.Add((Turn(center, j), r));
@@ -288,9 +288,9 @@ namespace FluxWar.Sim
             // Plateau layouts keep none of their rocks once there are more than two players.
             for (int i = 0; i < (L.Plateaus ? 0 : L.Rocks.GetLength(0)); i++)
             {
-                FVec2 a = Field((Fix)L.Rocks[i, 0], (Fix)L.Rocks[i, 1]), b = Field((Fix)L.Rocks[i, 2], (Fix)L.Rocks[i, 3]);
+                FVec2 a = Field(L.Rocks[i, 0], L.Rocks[i, 1]), b = Field(L.Rocks[i, 2], L.Rocks[i, 3]);
                 // Rocks shrink with the map, but never below 70%.
-                Fix r = (Fix)L.Rocks[i, 4] * Fix.Max(Fix.F(0.7), scale);
+                Fix r = L.Rocks[i, 4] * Fix.Max(Fix.F(0.7), scale);
                 bool fits = true;
                 foreach (var pb in bases) if (SegDist(pb.X, pb.Z, a.X, a.Z, b.X, b.Z) < r + 26) fits = false;
                 if (fits) for (int j = 0; j < n; j++) rocks.Add((Turn(a, j), Turn(b, j), r));
@@ -327,7 +327,7 @@ namespace FluxWar.Sim
         /// around each base.</summary>
         Fix SymmetricRaw(Fix x, Fix z, uint seed)
         {
-            Fix sum = (Fix)0;
+            Fix sum = 0;
             for (int i = 0; i < Players; i++) { var p = Rotate(new FVec2(x, z), Fix.TwoPi * i / Players); sum += Raw(p.X, p.Z, seed); }
             return sum / Players;
         }
@@ -338,7 +338,7 @@ namespace FluxWar.Sim
         static Fix Raw(Fix x, Fix z, uint seed)
         {
             Fix broad = Fbm(x / 70 + 50, z / 70 + 50, seed);
-            Fix ridge = (Fix)1 - Fix.Abs(Fbm(x / 45 + 9, z / 45 + 9, seed + 99) * 2 - (Fix)1);
+            Fix ridge = 1 - Fix.Abs(Fbm(x / 45 + 9, z / 45 + 9, seed + 99) * 2 - 1);
             return (broad - Fix.F(0.45)) * 26 + ridge * ridge * 9;
         }
 
@@ -356,7 +356,7 @@ namespace FluxWar.Sim
         /// Smoothstep from a to b. a may be greater than b, which gives a falling edge, as the rock
         /// and lake edges use. a equal to b would divide by zero.
         /// </summary>
-        public static Fix Smooth(Fix a, Fix b, Fix x) { Fix t = Fix.Clamp01((x - a) / (b - a)); return t * t * ((Fix)3 - t * 2); }
+        public static Fix Smooth(Fix a, Fix b, Fix x) { Fix t = Fix.Clamp01((x - a) / (b - a)); return t * t * (3 - t * 2); }
 
         // Integer hash noise: no table, no float, identical bits everywhere.
         static Fix Hash(int x, int y, uint seed)
@@ -371,14 +371,14 @@ namespace FluxWar.Sim
         {
             int ix = x.FloorToInt(), iy = y.FloorToInt();
             Fix fx = x.Frac(), fy = y.Frac();
-            Fix u = fx * fx * ((Fix)3 - fx * 2), v = fy * fy * ((Fix)3 - fy * 2);
+            Fix u = fx * fx * (3 - fx * 2), v = fy * fy * (3 - fy * 2);
             Fix a = Hash(ix, iy, seed), b = Hash(ix + 1, iy, seed), c = Hash(ix, iy + 1, seed), d = Hash(ix + 1, iy + 1, seed);
             return a + (b - a) * u + (c - a) * v + (a - b - c + d) * u * v;
         }
 
         static Fix Fbm(Fix x, Fix y, uint seed)
         {
-            Fix sum = (Fix)0, amp = (Fix)1, freq = (Fix)1, norm = (Fix)0;
+            Fix sum = 0, amp = 1, freq = 1, norm = 0;
             // Five octaves, each half the weight and about twice the frequency of the last, with a
             // different seed each. Dividing by norm keeps the sum within the range of one octave.
             for (uint o = 0; o < 5; o++) { sum += Noise(x * freq, y * freq, seed + o * 17) * amp; norm += amp; amp /= 2; freq *= Lacunarity; }
