@@ -189,7 +189,7 @@ public sealed class AI {
 			return Fix.Zero;
 		// The commander counts 400; buildings count 2.2 times their ore; weapons only for air
 		// count 0.3 of it.
-		var worth = def.Commander ? (Fix)400 : def.Kind == Kind.Building ? def.Ore * Fix.F(2.2) : def.Ore;
+		var worth = def.Commander ? 400 : def.Kind == Kind.Building ? def.Ore * Fix.F(2.2) : def.Ore;
 		if (def.Weapon.Targets == Targets.Air)
 			worth *= Fix.F(0.3);
 		return worth * hpFrac;
@@ -345,7 +345,7 @@ public sealed class AI {
 			return;
 
 		// The leash on how far builders go for a deposit grows over the game.
-		var leash = commander ? (Fix)45 : Fix.Min((Fix)200, 110 + g.Time / 4) * lv.Leash;
+		var leash = commander ? 45 : Fix.Min(200, 110 + g.Time / 4) * lv.Leash;
 		var target = FreeDeposit(b, leash);
 		if (target != null) {
 			b.Orders.Add(Order.Build(roles[Role.Extractor], target.Value.X, target.Value.Z));
@@ -746,7 +746,7 @@ public sealed class AI {
 				theirs += Strength(kv.Value.Def, HpFrac(kv.Value.Entity));
 		// The army must reach a floor before attacking that rises with time: at 300 s it is 500 +
 		// 360 = 860, capped at 1600.
-		var minimum = Fix.Min((Fix)1600, 500 + g.Time * Fix.F(1.2));
+		var minimum = Fix.Min(1600, 500 + g.Time * Fix.F(1.2));
 
 		if (posture == Posture.Gather) {
 			Send(army, OrderType.Move, rally.X, rally.Z);
@@ -913,9 +913,9 @@ public sealed class AI {
 			// Targets guarded by more than 90% of the army's strength are skipped.
 			if (guard > strength * Fix.F(0.9))
 				continue;
-			var value = m.Def.Commander ? (Fix)1500
+			var value = m.Def.Commander ? 1500
 				: m.Def.OreIncome > 0 || m.Def.ChargeIncome > 0 ? 400 + m.Def.Ore
-				: m.Def.Factory ? (Fix)900 : m.Def.Ore;
+				: m.Def.Factory ? 900 : m.Def.Ore;
 			var dist = Fix.Hypot(m.X - centre.X, m.Z - centre.Z);
 			// Each unit of distance costs 4, and units cost 200 over buildings: a factory 50 away
 			// with 300 guard scores 900 - 240 - 200 = 460.

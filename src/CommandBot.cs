@@ -36,8 +36,8 @@ public sealed class CommandBot
         var com = g.Commanders[team];
         if (com.Dead == false && com.Orders.Count == 0)
         {
-            if (factories == 0 && g.Eco[team].Ore > (Fix)400) TryBuild(com, roles[Role.BotLab], rMin: 12, rMax: 26);
-            else if (factories == 1 && g.Eco[team].Ore > (Fix)600) TryBuild(com, roles[Role.Factory], rMin: 12, rMax: 30);
+            if (factories == 0 && g.Eco[team].Ore > 400) TryBuild(com, roles[Role.BotLab], rMin: 12, rMax: 26);
+            else if (factories == 1 && g.Eco[team].Ore > 600) TryBuild(com, roles[Role.Factory], rMin: 12, rMax: 30);
             else if (rnd.Next(3) == 0) TryBuild(com, roles[Role.Generator], rMin: 10, rMax: 30);
             else BuildExtractor(com);
         }

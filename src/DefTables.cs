@@ -163,7 +163,7 @@ public static class Defs
                 d.Radius = F(1.6); d.Height = F(0.9); d.Sight = 30; d.Speed = 13; d.Turn = F(2.2);
                 // The 2.5 range with Arc.Drop means the bomber must be almost over its target to
                 // release.
-                d.Weapon = W(2.5f, 220, 2.2, 0, Arc.Drop, 5, 0.6, 0xFFA040);
+                d.Weapon = W(2.5, 220, 2.2, 0, Arc.Drop, 5, 0.6, 0xFFA040);
             }),
             // --- structures ---
             Set(new Def { Kind = Kind.Building }, d =>
@@ -369,7 +369,7 @@ public static class Defs
                 d.Ore = 195; d.Charge = 2550; d.Work = 36; d.Hp = 500;
                 d.Radius = F(1.6); d.Height = F(0.9); d.Sight = 30; d.Speed = F(13.5); d.Turn = F(2.2);
                 // Drop weapons are not beams but can still cost charge. Each Lumen drop costs 25.
-                d.Weapon = W(2.5f, 210, 2.2, 0, Arc.Drop, 5, 0.6, 0xD4A0FF, chargePerShot: 25);
+                d.Weapon = W(2.5, 210, 2.2, 0, Arc.Drop, 5, 0.6, 0xD4A0FF, chargePerShot: 25);
             }),
             Set(new Def { Kind = Kind.Building, Regen = regen }, d =>
             {

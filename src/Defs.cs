@@ -31,9 +31,9 @@ public sealed class Def
         /// Turn defaults to 3 and BuildRange below to 6; definitions that do not set them keep
         /// these values.
         /// </summary>
-        public Fix Radius, Height, Sight, Speed, Turn = (Fix)3;
+        public Fix Radius, Height, Sight, Speed, Turn = 3;
         public WeaponDef Weapon;
-        public Fix BuildPower, BuildRange = (Fix)6;
+        public Fix BuildPower, BuildRange = 6;
         public string[] BuildOptions;
         public Fix OreIncome, ChargeIncome, Storage;
         public Fix RadarRange;
