@@ -186,7 +186,7 @@ public static class Codec
         var n = r.ReadInt32();
         // Only 2 to 6 seats are accepted. A truncated message throws EndOfStreamException from the
         // reader.
-        if (n < 2 || n > 6) throw new InvalidDataException("bad player count");
+        if (n < 2 || n > Terrain.MaxPlayers) throw new InvalidDataException("bad player count");
         s.Factions = new string[n];
         s.Alliance = new int[n];
         s.Names = new string[n];
@@ -204,7 +204,7 @@ public static class Codec
         s.Map = new MapSpec
         {
             Layout = (MapLayout)Math.Min(r.ReadByte(), MapSpec.Layouts.Length - 1),
-            Richness = (Richness)Math.Min((int)r.ReadByte(), 2),
+            Richness = (Richness)Math.Min((int)r.ReadByte(), (int)Richness.Rich),
         };
         you = r.ReadInt32();
         return s;
