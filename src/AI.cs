@@ -340,7 +340,7 @@ public sealed class AI {
 		var lacking = eco.ChargeIn < eco.OreIn * draw && !charged || eco.Charge < eco.ChargeMax * Fix.F(0.15);
 
 		// The first generator check fires only when charge is also low, ahead of extractors; the
-		// later one at line 327 needs only lacking.
+		// later one, after them, needs only lacking.
 		if (lacking && low && BuildNearBase(b, roles[Role.Generator], 10, 34))
 			return;
 
